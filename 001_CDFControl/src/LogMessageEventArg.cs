@@ -1,4 +1,5 @@
 using System;
+using CDFControl.Trace;
 
 namespace CDFControl
 {
@@ -7,5 +8,11 @@ namespace CDFControl
     /// </summary>
     public class LogMessageEventArg : EventArgs
     {
+        public LogMessageEventArg(DecodedEvent decodedEvent)
+        {
+            DecodedEvent = decodedEvent;
+        }
+
+        public DecodedEvent DecodedEvent { get; private set; }
     }
 }

@@ -517,11 +517,13 @@ namespace CDFControl.Trace
                     using (Stream stream = response.Content.ReadAsStreamAsync().Result)
                     using (MemoryStream ms = new MemoryStream())
                     {
-                        // Copy to stream for caching purposes
+                        // The copy reads the response to its end, so the TMF is loaded from the
+                        // copy, rewound; the same copy is then written to the disk cache.
                         stream.CopyTo(ms);
                         try
                         {
-                            tmf.LoadFromStream(stream);
+                            ms.Position = 0;
+                            tmf.LoadFromStream(ms);
                             tmfLoaded = true;
                         }
                         catch (Exception e)
@@ -649,12 +651,14 @@ namespace CDFControl.Trace
                     using (Stream s = response.Content.ReadAsStreamAsync().Result)
                     using (MemoryStream ms = new MemoryStream())
                     {
-                        // Copy to stream for caching purposes
+                        // The copy reads the response to its end, so the TMF is loaded from the
+                        // copy, rewound; the same copy is then written to the disk cache.
                         s.CopyTo(ms);
 
                         try
                         {
-                            tmf.LoadFromStream(s);
+                            ms.Position = 0;
+                            tmf.LoadFromStream(ms);
                         }
                         catch (Exception e)
                         {
@@ -727,8 +731,8 @@ namespace CDFControl.Trace
         {
             Logger.Instance.Debug("TMFCache::AddTmfToDiskCache2 Enter: guid:" + tmf.Guid.ToString());
 
-            // CopyTo left the position at the end. Without rewinding, the disk cache would read
-            // nothing from this stream.
+            // Loading the TMF from this stream left the position at the end. Without rewinding,
+            // the disk cache would read nothing from it.
             data.Position = 0;
             TMFDiskCacheFolder.Instance.Add(tmf.Guid, data, fileName);
 
