@@ -484,12 +484,15 @@ namespace CDFControl
                 }
             }
 
-            // Parsed as a decimal unsigned integer, so text such as "0x1f" fails TryParse and
-            // leaves Flags unchanged. -level and -maxlog follow the same rule.
+            // Parsed as a hexadecimal unsigned integer, with or without "0x": "10" gives 0x10 and
+            // "0x1f" gives 0x1f. Text that is not hexadecimal leaves Flags unchanged. -level and
+            // -maxlog are parsed as decimal and are likewise left unchanged by bad text.
             if (!string.IsNullOrEmpty(flags))
             {
                 uint flagsInt = 0;
-                if (uint.TryParse(flags, out flagsInt))
+                string hexFlags = flags.StartsWith("0x") ? flags.Substring(2) : flags;
+                if (uint.TryParse(hexFlags, System.Globalization.NumberStyles.AllowHexSpecifier,
+                                  System.Globalization.CultureInfo.InvariantCulture, out flagsInt))
                 {
                     mControllerOption.Flags = flagsInt;
                 }

@@ -62,8 +62,11 @@ namespace CDFControl
 			public Window()
 			{
 				// Default parameters create a hidden window whose handle only serves as the target
-				// for hotkey messages.
-				this.CreateHandle(new CreateParams());
+				// for hotkey messages. The empty caption is for Mono's X11 driver, which cannot
+				// title a window with a null caption.
+				CreateParams createParams = new CreateParams();
+				createParams.Caption = string.Empty;
+				this.CreateHandle(createParams);
 			}
 
 			#endregion
