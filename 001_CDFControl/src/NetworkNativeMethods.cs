@@ -202,8 +202,8 @@ namespace CDFControl
                 (int)ConnectionFlags.CONNECT_INTERACTIVE));
             _thread1.Start();
 
-            // Each pass checks for cancel, sleeps one second and then reads the result, so even a
-            // quick success returns after about a second.
+            // Each pass checks for cancel, sleeps one second and then reads the result, so a result
+            // that comes during a pass is read after about a second.
             while (RemoteFinished < 0)
             {
                 if (CancelFlag)
@@ -228,6 +228,13 @@ namespace CDFControl
                 {
                     return;
                 }
+            }
+
+            // A connect that ends before the first pass skips the loop, so its failure is
+            // reported here.
+            if (RemoteFinished > 0)
+            {
+                throw new Win32Exception(RemoteFinished);
             }
         }
 

@@ -34,13 +34,17 @@ namespace System.Management
         }
 
         /// <summary>
-        /// The value of the named property.
+        /// The value of the named property (a method's in-parameters are set this way).
         /// </summary>
         public object this[string propertyName]
         {
             get
             {
                 return properties[propertyName].Value;
+            }
+            set
+            {
+                properties[propertyName].Value = value;
             }
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for System.Management's ManagementObjectSearcher and ManagementObjectCollection on hosts
-// other than Windows: answers the WQL query "SELECT * FROM Win32_Process" from /proc.
+// other than Windows: answers the WQL queries "SELECT * FROM Win32_Process" and "SELECT * FROM
+// Win32_Process WHERE ProcessId = N" from /proc, on this machine whatever the scope.
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,13 +13,23 @@ namespace System.Management
     /// </summary>
     public class ManagementObjectSearcher : Component
     {
-        private static readonly Regex SelectAll = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex SelectAll = new Regex(
+            @"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+ProcessId\s*=\s*(\d+))?\s*$", RegexOptions.IgnoreCase);
 
         private readonly string queryString;
 
         public ManagementObjectSearcher(string queryString)
         {
             this.queryString = queryString;
+        }
+
+        /// <summary>
+        /// A query in a namespace such as \\machine\root\cimv2; the stand-in answers from this
+        /// machine.
+        /// </summary>
+        public ManagementObjectSearcher(string scope, string queryString)
+            : this(queryString)
+        {
         }
 
         /// <summary>
@@ -32,7 +43,17 @@ namespace System.Management
             {
                 throw new ManagementException("Invalid query: " + queryString);
             }
-            return new ManagementObjectCollection(Win32Process.GetAll());
+            if (!match.Groups[2].Success)
+            {
+                return new ManagementObjectCollection(Win32Process.GetAll());
+            }
+            List<ManagementBaseObject> found = new List<ManagementBaseObject>();
+            ManagementBaseObject process = Win32Process.Read(int.Parse(match.Groups[2].Value));
+            if (process != null)
+            {
+                found.Add(process);
+            }
+            return new ManagementObjectCollection(found);
         }
     }
 
@@ -46,6 +67,17 @@ namespace System.Management
         internal ManagementObjectCollection(List<ManagementBaseObject> list)
         {
             this.list = list;
+        }
+
+        /// <summary>
+        /// The number of objects.
+        /// </summary>
+        public int Count
+        {
+            get
+            {
+                return list.Count;
+            }
         }
 
         public ManagementObjectEnumerator GetEnumerator()

@@ -1,6 +1,8 @@
 // Stand-in for WMI's Win32_Process class on hosts other than Windows: builds Win32_Process objects
-// from /proc.
+// from /proc, and its Create method starts a process here (a .exe through mono).
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -161,6 +163,120 @@ namespace System.Management
                 process.Properties.Add(property, value);
             }
             return process;
+        }
+
+        /// <summary>
+        /// Win32_Process.Create: starts a Windows command line (split by Windows' quoting rules; a
+        /// .exe runs through mono, backslashes in its path becoming slashes) with this process's
+        /// environment, without waiting for it. Returns 0 and the process id, or 9 (path not found)
+        /// when the program cannot be started.
+        /// </summary>
+        public static uint Create(string commandLine, string currentDirectory, out uint processId)
+        {
+            List<string> args = SplitCommandLine(commandLine);
+            string program = args[0].Replace('\\', '/');
+            args.RemoveAt(0);
+            if (program.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                args.Insert(0, program);
+                program = "mono";
+            }
+            // Mono's Process splits Arguments like a shell: each argument goes in double quotes,
+            // with \, ", $ and ` escaped.
+            StringBuilder arguments = new StringBuilder();
+            foreach (string arg in args)
+            {
+                arguments.Append(" \"");
+                foreach (char c in arg)
+                {
+                    if (c == '\\' || c == '"' || c == '$' || c == '`')
+                    {
+                        arguments.Append('\\');
+                    }
+                    arguments.Append(c);
+                }
+                arguments.Append('"');
+            }
+            ProcessStartInfo startInfo = new ProcessStartInfo(program, arguments.ToString());
+            startInfo.UseShellExecute = false;
+            startInfo.WorkingDirectory = currentDirectory ?? "";
+            try
+            {
+                using (Process process = Process.Start(startInfo))
+                {
+                    processId = (uint)process.Id;
+                }
+                return 0;
+            }
+            catch (Win32Exception)
+            {
+                processId = 0;
+                return 9;
+            }
+        }
+
+        /// <summary>
+        /// The arguments of a command line by Windows' rules: blanks separate arguments outside
+        /// double quotes; 2n backslashes before a quote give n and the quote opens or closes, 2n+1
+        /// give n and a literal quote; "" inside quotes is a literal quote; other backslashes stay.
+        /// </summary>
+        private static List<string> SplitCommandLine(string commandLine)
+        {
+            List<string> args = new List<string>();
+            StringBuilder arg = null;
+            bool quoted = false;
+            int i = 0;
+            while (i < commandLine.Length)
+            {
+                char c = commandLine[i];
+                if (!quoted && (c == ' ' || c == '\t'))
+                {
+                    if (arg != null)
+                    {
+                        args.Add(arg.ToString());
+                        arg = null;
+                    }
+                    i++;
+                    continue;
+                }
+                arg = arg ?? new StringBuilder();
+                if (c == '\\')
+                {
+                    int n = 0;
+                    while (i < commandLine.Length && commandLine[i] == '\\')
+                    {
+                        n++;
+                        i++;
+                    }
+                    bool beforeQuote = i < commandLine.Length && commandLine[i] == '"';
+                    arg.Append('\\', beforeQuote ? n / 2 : n);
+                    if (beforeQuote && n % 2 == 1)
+                    {
+                        arg.Append('"');
+                        i++;
+                    }
+                }
+                else if (c == '"' && quoted && i + 1 < commandLine.Length && commandLine[i + 1] == '"')
+                {
+                    arg.Append('"');
+                    i += 2;
+                }
+                else if (c == '"')
+                {
+                    quoted = !quoted;
+                    i++;
+                }
+                else
+                {
+                    arg.Append(c);
+                    i++;
+                }
+            }
+            if (arg != null)
+            {
+                args.Add(arg.ToString());
+            }
+            return args;
         }
 
         /// <summary>
