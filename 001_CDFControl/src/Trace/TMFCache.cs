@@ -787,6 +787,8 @@ namespace CDFControl.Trace
                     TMF tmf = new TMF(Utility.ParseGuid(guidValue));
                     tmf.LoadFromString(fileData);
                     AddTmfToIndex(tmf);
+                    // Nothing to search for: the resources are the only source of a magic TMF.
+                    mCache[tmf.Guid].State = CacheState.AllSearchCompleted;
 
                     magicFileId++;
                 }
