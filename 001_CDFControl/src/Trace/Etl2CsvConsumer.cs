@@ -63,7 +63,8 @@ namespace CDFControl.Trace
         }
 
         /// <summary>
-        /// Closes the current file and starts the next part with the header.
+        /// Closes the current file and starts the next part with the header, in a folder created
+        /// when missing.
         /// </summary>
         private void NextPart()
         {
@@ -74,6 +75,7 @@ namespace CDFControl.Trace
             mPart++;
             string file = mPart == 1 ? mCsvFile : mCsvFile.Insert(mCsvFile.Length - Path.GetExtension(mCsvFile).Length, "_" + mPart);
             Logger.Instance.Info("Etl2CsvConsumer: writing " + file);
+            FileUtil.TryCreateFolder(Path.GetDirectoryName(Path.GetFullPath(file)));
             mWriter = new StreamWriter(file, false);
             mWriter.WriteLine(Constants.csvFileHeader);
             mRows = 0;
