@@ -661,33 +661,7 @@ namespace CDFControl
             else if (StopTrace && !RemoteTrace)
             {
                 Logger.Instance.Debug("CommandLine: Process : StopTrace && !RemoteTrace");
-                // The stop time is recorded before the session is stopped.
-                DateTime date = DateTime.Now;
-                FormMain.mTraceStopTime = date.ToString("HH:mm:ss tt").ToString();
-                try
-                { 
-                    string path = Utility.GetMostRecentTraceFolder(this.mControllerOption);
-                    EtwController.StopExistingSession(SessionName, path, mControllerOption);
-                    Logger.Instance.Debug("CommandLine: done stopExistingSession ");
-
-                    // myWmiQuery is assigned only by StartLocalTrace, so in a run that only stops
-                    // a session it is null and this block is skipped.
-                    if (myWmiQuery != null)
-                    {
-                        if (myWmiQuery.isRunning)
-                        {
-                            myWmiQuery.stop();
-                        }
-                        myWmiQuery = null;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Logger.Instance.Debug("CommandLine: Stop exception: " + Resources.CommandLine_StopTrace_Fail + " ex:" + ex.Message);
-                    this.ConsoleWriteLine(Resources.CommandLine_StopTrace_Fail);
-                    throw ex;
-                }
-                this.ConsoleWriteLine(Resources.Trace_Stop);
+                StopLocalTrace();
                 return true;
             }
             #endregion
@@ -1256,6 +1230,41 @@ namespace CDFControl
             }
             Logger.Instance.Debug("CommandLine: StartLocalTrace exit");
 
+        }
+
+        /// <summary>
+        /// Stops the local session named by SessionName (the -stop of the command line and the
+        /// window's Trace - Stop), and the process monitor this process started with it.
+        /// </summary>
+        public void StopLocalTrace()
+        {
+            // The stop time is recorded before the session is stopped.
+            DateTime date = DateTime.Now;
+            FormMain.mTraceStopTime = date.ToString("HH:mm:ss tt").ToString();
+            try
+            { 
+                string path = Utility.GetMostRecentTraceFolder(this.mControllerOption);
+                EtwController.StopExistingSession(SessionName, path, mControllerOption);
+                Logger.Instance.Debug("CommandLine: done stopExistingSession ");
+
+                // myWmiQuery is assigned only by StartLocalTrace, so in a run that only stops
+                // a session it is null and this block is skipped.
+                if (myWmiQuery != null)
+                {
+                    if (myWmiQuery.isRunning)
+                    {
+                        myWmiQuery.stop();
+                    }
+                    myWmiQuery = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Debug("CommandLine: Stop exception: " + Resources.CommandLine_StopTrace_Fail + " ex:" + ex.Message);
+                this.ConsoleWriteLine(Resources.CommandLine_StopTrace_Fail);
+                throw ex;
+            }
+            this.ConsoleWriteLine(Resources.Trace_Stop);
         }
 
         /// <summary>

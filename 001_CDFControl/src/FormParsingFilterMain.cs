@@ -72,6 +72,50 @@ namespace CDFControl
         }
 
         /// <summary>
+        /// A table with the Constants.DataColumn_* columns, which the filter expression and the
+        /// window's grid use.
+        /// </summary>
+        public static DataTable CreateEventTable()
+        {
+            DataTable table = new DataTable();
+            table.Columns.Add(Constants.DataColumn_Index, typeof(long));
+            table.Columns.Add(Constants.DataColumn_CPU, typeof(int));
+            table.Columns.Add(Constants.DataColumn_Time, typeof(DateTime));
+            table.Columns.Add(Constants.DataColumn_ThreadID, typeof(uint));
+            table.Columns.Add(Constants.DataColumn_ProcessID, typeof(uint));
+            table.Columns.Add(Constants.DataColumn_ProcessName, typeof(string));
+            table.Columns.Add(Constants.DataColumn_SessionID, typeof(int));
+            table.Columns.Add(Constants.DataColumn_ModName, typeof(string));
+            table.Columns.Add(Constants.DataColumn_SourceFile, typeof(string));
+            table.Columns.Add(Constants.DataColumn_LineNumber, typeof(int));
+            table.Columns.Add(Constants.DataColumn_FunctionName, typeof(string));
+            table.Columns.Add(Constants.DataColumn_TraceLevel, typeof(string));
+            table.Columns.Add(Constants.DataColumn_TraceClass, typeof(string));
+            table.Columns.Add(Constants.DataColumn_Message, typeof(string));
+            table.Columns.Add(Constants.DataColumn_Comment, typeof(string));
+            return table;
+        }
+
+        /// <summary>
+        /// Sets the row's columns that the event holds; null texts become empty cells.
+        /// </summary>
+        public static void SetEventColumns(DataRow row, DecodedEvent decodedEvent)
+        {
+            row[Constants.DataColumn_Index] = decodedEvent.Index;
+            row[Constants.DataColumn_CPU] = decodedEvent.CPU;
+            row[Constants.DataColumn_Time] = decodedEvent.Time;
+            row[Constants.DataColumn_ThreadID] = decodedEvent.ThreadId;
+            row[Constants.DataColumn_ProcessID] = decodedEvent.ProcessId;
+            row[Constants.DataColumn_ModName] = (object)decodedEvent.Module ?? DBNull.Value;
+            row[Constants.DataColumn_SourceFile] = (object)decodedEvent.Source ?? DBNull.Value;
+            row[Constants.DataColumn_LineNumber] = decodedEvent.Line;
+            row[Constants.DataColumn_FunctionName] = (object)decodedEvent.Function ?? DBNull.Value;
+            row[Constants.DataColumn_TraceLevel] = (object)decodedEvent.Level ?? DBNull.Value;
+            row[Constants.DataColumn_TraceClass] = (object)decodedEvent.Class ?? DBNull.Value;
+            row[Constants.DataColumn_Message] = (object)decodedEvent.Message ?? DBNull.Value;
+        }
+
+        /// <summary>
         /// True when the event's columns pass the applied filter, or no filter applies. The
         /// columns the event does not hold (ProcessName, SessionID, Comment) are empty.
         /// </summary>
@@ -85,22 +129,7 @@ namespace CDFControl
 
             if (mRowTable == null)
             {
-                mRowTable = new DataTable();
-                mRowTable.Columns.Add(Constants.DataColumn_Index, typeof(long));
-                mRowTable.Columns.Add(Constants.DataColumn_CPU, typeof(int));
-                mRowTable.Columns.Add(Constants.DataColumn_Time, typeof(DateTime));
-                mRowTable.Columns.Add(Constants.DataColumn_ThreadID, typeof(uint));
-                mRowTable.Columns.Add(Constants.DataColumn_ProcessID, typeof(uint));
-                mRowTable.Columns.Add(Constants.DataColumn_ProcessName, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_SessionID, typeof(int));
-                mRowTable.Columns.Add(Constants.DataColumn_ModName, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_SourceFile, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_LineNumber, typeof(int));
-                mRowTable.Columns.Add(Constants.DataColumn_FunctionName, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_TraceLevel, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_TraceClass, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_Message, typeof(string));
-                mRowTable.Columns.Add(Constants.DataColumn_Comment, typeof(string));
+                mRowTable = CreateEventTable();
                 mRowTable.Columns.Add("Passes", typeof(bool));
                 mRowTable.Rows.Add(mRowTable.NewRow());
             }
@@ -112,18 +141,7 @@ namespace CDFControl
 
             DataRow row = mRowTable.Rows[0];
             row.BeginEdit();
-            row[Constants.DataColumn_Index] = decodedEvent.Index;
-            row[Constants.DataColumn_CPU] = decodedEvent.CPU;
-            row[Constants.DataColumn_Time] = decodedEvent.Time;
-            row[Constants.DataColumn_ThreadID] = decodedEvent.ThreadId;
-            row[Constants.DataColumn_ProcessID] = decodedEvent.ProcessId;
-            row[Constants.DataColumn_ModName] = (object)decodedEvent.Module ?? DBNull.Value;
-            row[Constants.DataColumn_SourceFile] = (object)decodedEvent.Source ?? DBNull.Value;
-            row[Constants.DataColumn_LineNumber] = decodedEvent.Line;
-            row[Constants.DataColumn_FunctionName] = (object)decodedEvent.Function ?? DBNull.Value;
-            row[Constants.DataColumn_TraceLevel] = (object)decodedEvent.Level ?? DBNull.Value;
-            row[Constants.DataColumn_TraceClass] = (object)decodedEvent.Class ?? DBNull.Value;
-            row[Constants.DataColumn_Message] = (object)decodedEvent.Message ?? DBNull.Value;
+            SetEventColumns(row, decodedEvent);
             row.EndEdit();
             // A comparison with an empty cell gives DBNull, which does not pass, as in Select.
             return true.Equals(row["Passes"]);
