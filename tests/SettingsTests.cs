@@ -13,6 +13,7 @@ namespace CDFControl.Tests
         [Fact]
         public void HpcTableSurvivesSaveAndLoad()
         {
+            XmlSetting.CreateConfigurationFileIfNotExist(); // as Program.Main does first
             HPCFormatOption option = new HPCFormatOption();
             Hashtable table = new Hashtable();
             table.Add(0u, new TraceMessage("", "g0", "", "1", "2", "a, b"));
