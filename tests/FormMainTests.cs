@@ -17,9 +17,9 @@ namespace CDFControl.Tests
         {
             string folder = NewFolder();
             string session = "formmain_" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            Run("-start", "-guids", WriteControlFile(folder), "-path", folder, "-n", session);
-            Run("-cdfmarker", "Form Marker");
-            Run("-stop", "-path", folder, "-n", session);
+            DecodeTests.Run("-start", "-guids", WriteControlFile(folder), "-path", folder, "-n", session);
+            DecodeTests.Run("-cdfmarker", "Form Marker");
+            DecodeTests.Run("-stop", "-path", folder, "-n", session);
             CommandLine.Instance.AutoParseEtlFiles = Directory.GetFiles(folder, "*.etl", SearchOption.AllDirectories).ToList();
             try
             {
@@ -56,7 +56,7 @@ namespace CDFControl.Tests
                     Application.DoEvents();
                     Assert.Equal("SampleModule", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
                     MenuItem(form, "startToolStripMenuItem").PerformClick();
-                    Run("-cdfmarker", "Window Marker");
+                    DecodeTests.Run("-cdfmarker", "Window Marker");
                     MenuItem(form, "stopToolStripMenuItem").PerformClick();
 
                     List<DataGridViewRow> rows = WaitLoaded(form);
@@ -97,24 +97,6 @@ namespace CDFControl.Tests
             return grid.Rows.Cast<DataGridViewRow>().ToList();
         }
 
-        /// <summary>
-        /// Runs the arguments as Program.Main does, its console output dropped.
-        /// </summary>
-        private static void Run(params string[] args)
-        {
-            TextWriter console = Console.Out;
-            Console.SetOut(new StringWriter());
-            try
-            {
-                CommandLine.Instance.ParseOption(args);
-                CommandLine.Instance.InitCdfMarker();
-                CommandLine.Instance.InitOption();
-                CommandLine.Instance.Process();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
         }
 
         /// <summary>

@@ -17,11 +17,11 @@ namespace CDFControl.Tests
             string folder = NewFolder();
             StringWriter output = new StringWriter();
 
-            Assert.Null(Run(output, "-start", "-guids", WriteControlFile(folder), "-machine", "localhost"));
+            Assert.Null(TraceSessionTests.Run(output, "-start", "-guids", WriteControlFile(folder), "-machine", "localhost"));
             Assert.Contains("localhost: " + Resources.Remote_Trace_Status_Started, output.ToString());
             Assert.Contains(Constants.RealtimeTraceSessionName, EtwMethods.ListETWSession());
 
-            Assert.Null(Run(output, "-stop", "-machine", "localhost", "-path", folder));
+            Assert.Null(TraceSessionTests.Run(output, "-stop", "-machine", "localhost", "-path", folder));
             Assert.Contains("localhost: " + Resources.Remote_Trace_Status_Stopped, output.ToString());
             Assert.DoesNotContain(Constants.RealtimeTraceSessionName, EtwMethods.ListETWSession());
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "localhost"), "*.etl", SearchOption.AllDirectories));
@@ -34,38 +34,16 @@ namespace CDFControl.Tests
             string folder = NewFolder();
             string ctl = WriteControlFile(folder);
 
-            Exception start = Run(new StringWriter(), "-start", "-guids", ctl, "-machine", "nosuchhost");
+            Exception start = TraceSessionTests.Run(new StringWriter(), "-start", "-guids", ctl, "-machine", "nosuchhost");
             Assert.Equal(53, Assert.IsType<Win32Exception>(start.InnerException).NativeErrorCode);
             Assert.Equal(string.Format(Resources.Remote_Trace_Start_Fail, "nosuchhost") + " " + new Win32Exception(53).Message, start.Message);
 
-            Exception stop = Run(new StringWriter(), "-stop", "-machine", "nosuchhost");
+            Exception stop = TraceSessionTests.Run(new StringWriter(), "-stop", "-machine", "nosuchhost");
             Assert.Equal(53, Assert.IsType<Win32Exception>(stop.InnerException).NativeErrorCode);
             Assert.StartsWith(string.Format(Resources.Remote_Trace_Stop_Fail, "nosuchhost"), stop.Message);
             Directory.Delete(folder, true);
         }
 
-        /// <summary>
-        /// Runs the arguments as Program.Main does; returns what Process threw, or null.
-        /// </summary>
-        private static Exception Run(StringWriter output, params string[] args)
-        {
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                CommandLine.Instance.ParseOption(args);
-                CommandLine.Instance.InitOption();
-                CommandLine.Instance.Process();
-                return null;
-            }
-            catch (Exception ex)
-            {
-                return ex;
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
         }
 
         private static string NewFolder()

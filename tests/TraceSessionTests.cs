@@ -95,7 +95,7 @@ namespace CDFControl.Tests
         /// <summary>
         /// Runs the arguments as Program.Main does; returns what Process threw, or null.
         /// </summary>
-        private static Exception Run(StringWriter output, params string[] args)
+        internal static Exception Run(StringWriter output, params string[] args)
         {
             return Run(output, () =>
             {
