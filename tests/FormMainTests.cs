@@ -97,8 +97,6 @@ namespace CDFControl.Tests
             return grid.Rows.Cast<DataGridViewRow>().ToList();
         }
 
-        }
-
         /// <summary>
         /// A new folder with a lower-case path, as the command line lower-cases what it is given.
         /// </summary>

@@ -44,8 +44,6 @@ namespace CDFControl.Tests
             Directory.Delete(folder, true);
         }
 
-        }
-
         private static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "remotetrace-" + Guid.NewGuid().ToString("N"));
