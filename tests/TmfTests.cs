@@ -110,6 +110,15 @@ namespace CDFControl.Tests
         }
 
         [Fact]
+        public void DiskCacheKeepsADownloadedTmfNamedByItsHash()
+        {
+            Guid guid = Guid.NewGuid();
+            TMFDiskCacheFolder.Instance.Add(guid, new MemoryStream(Encoding.ASCII.GetBytes(SampleTmf.Replace(SampleGuid.ToString(), guid.ToString()))), null);
+
+            Assert.True(TMFDiskCacheFolder.Instance.Get(guid, 8).Single().Count > 0);
+        }
+
+        [Fact]
         public void TmfCacheDecodesTheMarkerEventWithTheBuiltInTmf()
         {
             DecodedEvent decoded = new DecodedEvent();

@@ -69,9 +69,11 @@ namespace CDFControl.Trace
                 {
                     // SHA-1 gives 20 bytes. BitConverter renders them as 59 characters with
                     // dashes, and removing the dashes leaves the 40 characters that Get and
-                    // GetFileNames filter on.
+                    // GetFileNames filter on. The hash reads data to its end, so it is rewound
+                    // for the copy below.
                     SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
                     string hash = BitConverter.ToString(sha1.ComputeHash(data)).Replace("-", "").ToLower();
+                    data.Position = 0;
                     filePath = Path.Combine(tmfFolder, hash);
                 }
                 else
