@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using CDFControl.Properties;
 using CDFControl.Trace;
 using Xunit;
@@ -88,9 +89,11 @@ namespace CDFControl.Tests
         [Fact]
         public void DecodeWritesTheDecodedEventsAsCsvRows()
         {
-            string output = Path.Combine(mCapture.Folder, "decode");
+            // A folder named by a GUID in braces: the paths are printed, not used as formats.
+            string output = Path.Combine(mCapture.Folder, "{" + Guid.NewGuid() + "}");
             Directory.CreateDirectory(output);
-            Run("-decode", mCapture.Etl, "-tmf", mCapture.Tmf, "-o", Path.Combine(output, "r.csv"));
+            File.Copy(mCapture.Etl, Path.Combine(output, "c.etl"));
+            Run("-decode", Path.Combine(output, "c.etl"), "-tmf", mCapture.Tmf, "-o", Path.Combine(output, "r.csv"));
 
             string[] lines = File.ReadAllLines(Path.Combine(output, "r_0000.csv"));
             Assert.Equal(Constants.csvFileHeader, lines[0]);
@@ -131,6 +134,10 @@ namespace CDFControl.Tests
                 Assert.Contains(",Error,", lines[1]);
             }
             Assert.True(File.Exists(Path.Combine(mCapture.Folder, Resources.FolderName_ParseInfo, Resources.FileName_CDFParseInfo)));
+
+            // A folder without logs has no worker to wait for.
+            string none = Directory.CreateDirectory(Path.Combine(mCapture.Folder, "none")).FullName;
+            Assert.True(Task.Run(() => Run("-folder", none, "-o", Path.Combine(none, "all.csv"))).Wait(30000));
         }
 
         [Fact]

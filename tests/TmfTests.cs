@@ -5,6 +5,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using CDFControl.Properties;
 using CDFControl.Trace;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 using Xunit;
 
 namespace CDFControl.Tests
@@ -116,6 +119,31 @@ namespace CDFControl.Tests
             TMFDiskCacheFolder.Instance.Add(guid, new MemoryStream(Encoding.ASCII.GetBytes(SampleTmf.Replace(SampleGuid.ToString(), guid.ToString()))), null);
 
             Assert.True(TMFDiskCacheFolder.Instance.Get(guid, 8).Single().Count > 0);
+        }
+
+        [Fact]
+        public void TmfCacheStopsAskingTmfServersThatCannotBeReached()
+        {
+            // The TMF servers' host names do not resolve here.
+            Hierarchy logs = (Hierarchy)LogManager.GetRepository(Logger.Instance.Logger.Repository.Name);
+            MemoryAppender log = new MemoryAppender();
+            logs.Root.AddAppender(log);
+            try
+            {
+                foreach (Guid guid in new[] { Guid.NewGuid(), Guid.NewGuid() })
+                {
+                    DecodedEvent decoded = new DecodedEvent();
+                    TMFCache.Instance.SearchAndParse(guid, 10, IntPtr.Zero, 0, ref decoded, 8);
+                }
+            }
+            finally
+            {
+                logs.Root.RemoveAppender(log);
+            }
+
+            string[] messages = log.GetEvents().Select(e => e.RenderedMessage).ToArray();
+            Assert.True(messages.Count(m => m.StartsWith("TMFCache::TryOnlineTMF: download:")) <= 1);
+            Assert.True(messages.Count(m => m.StartsWith("TMFCache::TryIndexedTMF Enter:")) <= 1);
         }
 
         [Fact]

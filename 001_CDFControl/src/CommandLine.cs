@@ -287,7 +287,7 @@ namespace CDFControl
             catch (Exception ex)
             {
                 this.ConsoleWriteLine(
-                    string.Format("{0} 'FileName = {1}'. Error = {2}", Resources.Common_Error_Reading, sFile, ex.Message));
+                    "{0} 'FileName = {1}'. Error = {2}", Resources.Common_Error_Reading, sFile, ex.Message);
             }
 
             return sList;
@@ -865,7 +865,7 @@ namespace CDFControl
         {
             ConsoleWriteLine("");
             ConsoleWriteLine(ConsoleColor.Red,
-                ex.Message);
+                "{0}", ex.Message);
             ConsoleWriteLine("");
         }
 
@@ -1032,9 +1032,9 @@ namespace CDFControl
                                       + " input csvfile:" + outputFileName
                 + " ouput csvfile:" + outputFileName);
                 ConsoleWriteLine("");
-                ConsoleWriteLine("Parse file:" + item
-                                 + " ouput csvfile:"
-                                 + outputFileName.Substring(0, outputFileName.Length - 4) + "*.csv");
+                ConsoleWriteLine("Parse file:{0} ouput csvfile:{1}*.csv",
+                                 item,
+                                 outputFileName.Substring(0, outputFileName.Length - 4));
 
                 Etl2CsvConsumer eCo = new Etl2CsvConsumer(new string[] { item }, outputFileName, 0);
                 eCo.TraceWorkerComplete = new TraceConsumer.WorkerCompleteCallback(Task_Completed);
@@ -1278,7 +1278,7 @@ namespace CDFControl
             try
             {
                 Hashtable table = new Hashtable(256);
-                System.IO.StreamReader reader = new System.IO.StreamReader(HPCFile);
+                using System.IO.StreamReader reader = new System.IO.StreamReader(HPCFile);
                 bool startReading = false;
                 uint key = 0;
                 while (reader.Peek() != -1)

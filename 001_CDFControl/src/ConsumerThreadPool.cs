@@ -51,6 +51,11 @@ namespace CDFControl
 
             //Total threads remaining intially the same as mTotalThreads.
             this.mRemainingThreads = this.mTotalThreads;
+            // With no files there is no worker to signal the end, so WaitForConsumers returns at once.
+            if (this.mRemainingThreads == 0)
+            {
+                mStopEvent.Set();
+            }
             this.mThreadInfo = new ConsumerThreadContext[this.mTotalThreads];
 
 
@@ -239,7 +244,7 @@ namespace CDFControl
 
         /// <summary>
         /// Reports status through the callback every 250 ms until mStopEvent is set, either by the
-        /// last worker or by stop().
+        /// last worker, by stop(), or at once by the constructor when there are no workers.
         /// </summary>
         public void WaitForConsumers()
         {

@@ -239,7 +239,8 @@ namespace CDFControl
             // module list being refused.
             try
             {
-                ProcessModuleCollection modules = Process.GetProcessById((int)processId).Modules;
+                using Process process = Process.GetProcessById((int)processId);
+                ProcessModuleCollection modules = process.Modules;
                 // 2048 is only the starting capacity. The builder grows for longer lists.
                 StringBuilder js = new StringBuilder(2048);
                 foreach (ProcessModule item in modules)

@@ -473,6 +473,12 @@ namespace CDFControl.Trace
                 }
                 Logger.Instance.WarnFormat("TMFCache::downloadOnlineServerGuidIndex: {0}", exp);
             }
+            catch (AggregateException exp)
+            {
+                // HttpClient throws only when no server answered; an error status is a response.
+                this.IsTmfOnlineServerAvailable = false;
+                Logger.Instance.WarnFormat("TMFCache::downloadOnlineServerGuidIndex: {0}", exp);
+            }
             catch (Exception exp)
             {
                 Logger.Instance.WarnFormat("TMFCache::downloadOnlineServerGuidIndex: Unable to download index file {0}", exp);
@@ -547,6 +553,12 @@ namespace CDFControl.Trace
                 {
                     this.IsTmfOnlineServerAvailable = false;
                 }
+                Logger.Instance.WarnFormat("Unable to download TMF for guid {0} {1}", guid, exp);
+            }
+            catch (AggregateException exp)
+            {
+                // HttpClient throws only when no server answered; an error status is a response.
+                this.IsTmfOnlineServerAvailable = false;
                 Logger.Instance.WarnFormat("Unable to download TMF for guid {0} {1}", guid, exp);
             }
             catch (Exception e)
@@ -624,6 +636,12 @@ namespace CDFControl.Trace
 
                 Logger.Instance.WarnFormat("Unable to load TMF from online tmf path. {0}", e);
             }
+            catch (AggregateException e)
+            {
+                // HttpClient throws only when no server answered; an error status is a response.
+                this.IsIndexingServerAvailable = false;
+                Logger.Instance.WarnFormat("Unable to load TMF from online tmf path. {0}", e);
+            }
             catch (Exception e)
             {
                 Logger.Instance.WarnFormat("Unable to load TMF from online tmf path. {0}", e);
@@ -679,6 +697,12 @@ namespace CDFControl.Trace
                 {
                     this.IsIndexingServerAvailable = false;
                 }
+                Logger.Instance.WarnFormat("Unable to download TMF for guid {0}, tmf file {1}. {2}", guid, line, e);
+            }
+            catch (AggregateException e)
+            {
+                // HttpClient throws only when no server answered; an error status is a response.
+                this.IsIndexingServerAvailable = false;
                 Logger.Instance.WarnFormat("Unable to download TMF for guid {0}, tmf file {1}. {2}", guid, line, e);
             }
             catch (Exception e)
