@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -85,6 +86,29 @@ namespace CDFControl.Tests
         }
 
         [Fact]
+        public void HostsComeFromTheJsonBesideTheAssemblyWhileAnotherProgramReadsIt()
+        {
+            string json = Path.ChangeExtension(typeof(ToolsConfigServiceProxy).Assembly.Location, "json");
+            File.WriteAllText(json, "[{\"HostName\":\"primary.test\",\"HostType\":0},{\"HostName\":\"backup.test\",\"HostType\":1}]");
+            try
+            {
+                using (new FileStream(json, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    typeof(ToolsConfigServiceProxy).TypeInitializer.Invoke(null, null);
+                }
+                Assert.Equal("primary.test", ToolsConfigServiceProxy.PrimaryHost.HostName);
+                Assert.Same(ToolsConfigServiceProxy.PrimaryHost, ToolsConfigServiceProxy.ActiveHost);
+                Assert.Equal("backup.test", ToolsConfigServiceProxy.BackupHost.HostName);
+                Assert.Equal(ToolsConfigServiceType.CtxSymServer, ToolsConfigServiceProxy.BackupHost.HostType);
+            }
+            finally
+            {
+                File.Delete(json);
+                typeof(ToolsConfigServiceProxy).TypeInitializer.Invoke(null, null);
+            }
+        }
+
+        [Fact]
         public void RequestUrlFollowsHostTypeAndToolName()
         {
             WithFetch((string url, out string text, out string error) =>
@@ -165,6 +189,9 @@ namespace CDFControl.Tests
             Assert.Equal("", ga.SendDataPoint(Hit()));
             Assert.StartsWith("https://www.google-analytics.com/collect v=1&tid=UA-1&cid=", ga.Posts[0]);
             Assert.EndsWith("&an=app&av=1.0&t=event&ec=c&ea=a&el=l", ga.Posts[0]);
+            // Values are form-encoded.
+            Assert.Equal("", ga.SendDataPoint(Hit("a b+c%\u00e9")));
+            Assert.EndsWith("&el=a+b%2Bc%25%C3%A9", ga.Posts[1]);
 
             ga.Posts.Clear();
             ga.Answer = () => throw new WebException("timed out", WebExceptionStatus.Timeout);

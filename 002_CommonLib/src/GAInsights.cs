@@ -50,16 +50,19 @@ namespace CommonLib
         private string appVersion;
 
         private static GAInsights mGA;
+        private static readonly object mGALock = new object();
         /// <summary>
         /// Only the first call's arguments are used; later calls return the same instance whatever
-        /// they pass. The null check is not locked, so two first calls at once can each build an
-        /// instance.
+        /// they pass. The check is locked, so two first calls at once share one instance.
         /// </summary>
         public static GAInsights GetGAInsights(string trackId, string appName, string appVersion, int version = 1)
         {
-            if (mGA == null)
+            lock (mGALock)
             {
-                mGA = new GAInsights(trackId, appName, appVersion, version);
+                if (mGA == null)
+                {
+                    mGA = new GAInsights(trackId, appName, appVersion, version);
+                }
             }
             return mGA;
         }
@@ -114,7 +117,7 @@ namespace CommonLib
         {
             string data = GetRawBodyData(datapoints);
             string aggregatedData = "";
-            // Checks character count, so multi-byte text can still exceed the limit in bytes.
+            // The encoded data is ASCII, so its character count is its size in bytes.
             if (data.Count() > MAX_SIZE_OF_SINGLE_PAYLOAD)
                 throw new ArgumentException("No single hit payload can be greater than 8K bytes.");
 
@@ -146,8 +149,9 @@ namespace CommonLib
                             batchBody.RemoveRange(0, i);
                         return;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        (ex as WebException)?.Response?.Close();
                         return;
                     }
                 }
@@ -172,6 +176,7 @@ namespace CommonLib
                 catch (WebException webex)
                 {
                     error = webex.Message;
+                    webex.Response?.Close();
                     // A protocol error means the server answered with an error status, so retrying
                     // is not attempted.
                     if (webex.Status == WebExceptionStatus.ProtocolError)
@@ -248,15 +253,15 @@ namespace CommonLib
             if (datapoints == null || !datapoints.ContainsKey("t") || !datapoints.ContainsKey("ec") || !datapoints.ContainsKey("ea"))
                 throw new ArgumentException("Doesn't contains all of the required parameters");
 
-            // Values are not URL-encoded. The & and = check below only stops a value from
-            // splitting into extra fields.
-            string data = string.Format("v={0}&tid={1}&cid={2}&an={3}&av={4}", v, tid, cid, appName, appVersion);
+            // Values are form-encoded (UTF-8), so spaces, plus and percent signs and non-ASCII text
+            // arrive as sent. Names and values holding & or = are still refused below.
+            string data = string.Format("v={0}&tid={1}&cid={2}&an={3}&av={4}", v, tid, cid, WebUtility.UrlEncode(appName), WebUtility.UrlEncode(appVersion));
             
             foreach(var item in datapoints)
             {
                 if ((item.Key + item.Value).Contains("&") || (item.Key + item.Value).Contains("="))
                     throw new ArgumentException("Datapoint name and datapoint value can't contain & and =");
-                data += "&" + item.Key + "=" + item.Value;
+                data += "&" + item.Key + "=" + WebUtility.UrlEncode(item.Value);
             }
             return data;
         }
@@ -322,6 +327,7 @@ namespace CommonLib
                 catch (WebException webex)
                 {
                     error = webex.Message;
+                    webex.Response?.Close();
                     if (webex.Status == WebExceptionStatus.ProtocolError)
                         break;
                 }

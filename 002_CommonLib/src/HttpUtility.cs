@@ -30,9 +30,9 @@ namespace CommonLib
                 using (var response = http.GetResponse() as HttpWebResponse)
                 {
                     Encoding encoding = Encoding.ASCII;
-                    // UTF-8 is used only for XML content types; other text is read as ASCII. A
-                    // missing Content-Type header throws and is reported as status 0.
-                    if (response.Headers["Content-Type"].IndexOf("/xml")>0) encoding = Encoding.UTF8;
+                    // UTF-8 is used for XML content types and for text declared as UTF-8; other text
+                    // is read as ASCII. A missing Content-Type header throws and is reported as status 0.
+                    if (response.Headers["Content-Type"].IndexOf("/xml")>0 || response.Headers["Content-Type"].IndexOf("utf-8", StringComparison.OrdinalIgnoreCase)>0) encoding = Encoding.UTF8;
 
                     using (StreamReader sr = new StreamReader(response.GetResponseStream(), encoding))
                     {
@@ -46,6 +46,7 @@ namespace CommonLib
 			{
 				text = "";
 				errorString = ex.Message;
+				(ex as WebException)?.Response?.Close();
                 return 0;
             }
 		}

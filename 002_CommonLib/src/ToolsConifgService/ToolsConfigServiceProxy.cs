@@ -37,7 +37,7 @@ namespace CommonLib.ToolsConifgService
             fileName=fileName.Substring(0, fileName.Length-3) + "json";
             try
             {
-                using (var stream = File.Open(fileName, FileMode.Open) )
+                using (var stream = File.OpenRead(fileName))
                 {
                     var hosts = (List<ToolsConfigServiceHost>)new DataContractJsonSerializer(typeof(List<ToolsConfigServiceHost>)).ReadObject(stream);
                     // The first entry replaces the primary host and the second replaces the

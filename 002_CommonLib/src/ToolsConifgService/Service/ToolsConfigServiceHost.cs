@@ -32,7 +32,7 @@ namespace CommonLib.ToolsConifgService.Service
                 {
                     // Some tools share a common folder on the symbol server, and others get their
                     // own folder. Any unlisted name uses the supportabilitytools folder.
-                    switch (ToolsConfigServiceProxy.ToolName.ToUpper())
+                    switch (ToolsConfigServiceProxy.ToolName.ToUpperInvariant())
                     {
                         case "RECEIVERDIAG":
                         case "CDFCONTROL":
@@ -45,11 +45,11 @@ namespace CommonLib.ToolsConifgService.Service
                         case "CITRIXOPTIMIZER":
                         case "MSILOGANALYZER":
                         default:
-                            return "/supportabilitytools/" + ToolsConfigServiceProxy.ToolName.ToLower();
+                            return "/supportabilitytools/" + ToolsConfigServiceProxy.ToolName.ToLowerInvariant();
                     }
                 }
                 // Function App paths are just the lower-cased tool name, for example "/mytool".
-                return "/"+ToolsConfigServiceProxy.ToolName.ToLower();
+                return "/"+ToolsConfigServiceProxy.ToolName.ToLowerInvariant();
             }
         }
         internal string BaseUrl => string.Format("https://{0}{1}", HostName, RootPath);
