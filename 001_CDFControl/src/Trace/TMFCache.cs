@@ -475,7 +475,7 @@ namespace CDFControl.Trace
             }
             catch (AggregateException exp)
             {
-                // HttpClient throws only when no server answered; an error status is a response.
+                // HttpClient throws only when the transfer fails; an error status is a response.
                 this.IsTmfOnlineServerAvailable = false;
                 Logger.Instance.WarnFormat("TMFCache::downloadOnlineServerGuidIndex: {0}", exp);
             }
@@ -557,7 +557,7 @@ namespace CDFControl.Trace
             }
             catch (AggregateException exp)
             {
-                // HttpClient throws only when no server answered; an error status is a response.
+                // HttpClient throws only when the transfer fails; an error status is a response.
                 this.IsTmfOnlineServerAvailable = false;
                 Logger.Instance.WarnFormat("Unable to download TMF for guid {0} {1}", guid, exp);
             }
@@ -638,7 +638,7 @@ namespace CDFControl.Trace
             }
             catch (AggregateException e)
             {
-                // HttpClient throws only when no server answered; an error status is a response.
+                // HttpClient throws only when the transfer fails; an error status is a response.
                 this.IsIndexingServerAvailable = false;
                 Logger.Instance.WarnFormat("Unable to load TMF from online tmf path. {0}", e);
             }
@@ -701,7 +701,7 @@ namespace CDFControl.Trace
             }
             catch (AggregateException e)
             {
-                // HttpClient throws only when no server answered; an error status is a response.
+                // HttpClient throws only when the transfer fails; an error status is a response.
                 this.IsIndexingServerAvailable = false;
                 Logger.Instance.WarnFormat("Unable to download TMF for guid {0}, tmf file {1}. {2}", guid, line, e);
             }
