@@ -267,11 +267,11 @@ namespace CDFControl
                 String readSessionValue = getArgValue("-n");
                 if (string.IsNullOrEmpty(readSessionValue))
                 { 
-                    readSessionValue = "CDFCONTROL_TRACE_SESSION";
+                    readSessionValue = Constants.RealtimeTraceSessionName;
                 }
-                else if (readSessionValue.StartsWith("ETWTRACE_".ToLower()))
+                else if (readSessionValue.StartsWith(Constants.DefaultTracePrefix.ToLower()))
                 { 
-                    readSessionValue = readSessionValue.Substring("ETWTRACE_".Length).Trim();
+                    readSessionValue = readSessionValue.Substring(Constants.DefaultTracePrefix.Length).Trim();
                 }
                 return readSessionValue;
             }
@@ -597,7 +597,7 @@ namespace CDFControl
 
                 // At most 64 files are decoded at once. Above that a message is printed and
                 // nothing is parsed.
-                if (EtlFiles.Length > 64)
+                if (EtlFiles.Length > Constants.Parsing_Max_Support_Etls)
                 {
                     Console.WriteLine(
                                      string.Format(Resources.Parse_Exceed_Max_File_Count));
@@ -847,7 +847,7 @@ namespace CDFControl
             ConsoleWriteLine(
                 string.Format(
                 "{0} v{1}",
-                "CDFControl", Version));
+                Constants.ApplicationTitle, Version));
             ConsoleWriteLine("");
             ConsoleWriteLine("***************");
             ConsoleWriteLine("");
@@ -1006,7 +1006,7 @@ namespace CDFControl
                                   " end:" + (EtlFiles[0].Length - 4));
             Logger.Instance.Debug(" length:" +  EtlFiles[0].Length + " file:" + EtlFiles[0]);
 
-            LogTraceInfoUtil.Instance.CreateParseInfo(path, "Command Line Parse to File");
+            LogTraceInfoUtil.Instance.CreateParseInfo(path, Constants.ParseMethodCmdParseToFile);
             TraceConsumer[] consumer = new Etl2CsvConsumer[EtlFiles.Length];
             uint fileIndex = 0;
             mTaskEvt = new AutoResetEvent(false);
@@ -1069,19 +1069,19 @@ namespace CDFControl
             {
                 mMaxNumberOfParsingThreads = 8;
             }
-            else if (files.Length > 500 && files.Length <= 1000)
+            else if (files.Length > 500 && files.Length <= Constants.Multi_Parsing_Max_Support_Etls)
             {
                 mMaxNumberOfParsingThreads = 16;
             }
             else
             {
-                string message = String.Format(Resources.Csv_Parse_Exceed_Max_File_Count, 1000);
+                string message = String.Format(Resources.Csv_Parse_Exceed_Max_File_Count, Constants.Multi_Parsing_Max_Support_Etls);
                 ConsoleWriteLine("");
                 ConsoleWriteLine(message);
                 return;
             }
 
-            LogTraceInfoUtil.Instance.CreateParseInfo(OutputTraceFile, "Command Line Parse to Folder");
+            LogTraceInfoUtil.Instance.CreateParseInfo(OutputTraceFile, Constants.ParseMethodCmdParseToFolder);
             ConsumerThreadPool threadPool = new ConsumerThreadPool(files, this.OutputTraceFile, this.mMaxNumberOfParsingThreads,
                 new myTaskCallBack(TaskCallBack), new myStatusCallBack(StatusUpdateCallBack));
             threadPool.start();

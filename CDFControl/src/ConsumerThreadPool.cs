@@ -16,8 +16,7 @@ namespace CDFControl
     {
         private string[] mSourceFiles;
         private string mDestFile;
-        private const uint MIN_FILES_PER_SET_CONST = 1;
-        private uint mMaxNumberOfThreads = 4;
+        private uint mMaxNumberOfThreads = Constants.MAX_NUM_THREADS;
         private uint mTotalThreads;
         private uint mTotalFiles;
         private uint mMinFilesPerThread;
@@ -91,15 +90,15 @@ namespace CDFControl
 
         private void CalculateNumberOfThreads()
         {
-            // Process a minimum of "MIN_FILES_PER_SET_CONST" files per thread from the ETL source input.
-            this.mTotalThreads = (uint)(this.mTotalFiles / ConsumerThreadPool.MIN_FILES_PER_SET_CONST)
-                                 + ((this.mTotalFiles % ConsumerThreadPool.MIN_FILES_PER_SET_CONST > 0) ? 1u : 0u);
+            // Process a minimum of "MIN_FILES_PER_SET" files per thread from the ETL source input.
+            this.mTotalThreads = (this.mTotalFiles / Constants.MIN_FILES_PER_SET)
+                                 + ((this.mTotalFiles % Constants.MIN_FILES_PER_SET > 0) ? 1u : 0u);
 
             Logger.Instance.Debug("ThreadPool::CalculateNumberOfThreads" +
-                             " Constants.MIN_FILES_PER_SET: " + ConsumerThreadPool.MIN_FILES_PER_SET_CONST
+                             " Constants.MIN_FILES_PER_SET: " + Constants.MIN_FILES_PER_SET
                              + ":mMaxNumberOfThreads :" + this.mMaxNumberOfThreads);
 
-            // If there are still excess files to be factored beyond "MIN_FILES_PER_SET_CONST"
+            // If there are still excess files to be factored beyond "MIN_FILES_PER_SET"
             // files per thread, then we knock back the number of threads to the maximum allowed while
             // calculating the minimum number of files required per Thread.
             if (this.mTotalFiles > this.mMaxNumberOfThreads)
@@ -114,7 +113,7 @@ namespace CDFControl
             {
                 // Here there are no more files than threads, so each thread takes one file and
                 // mAdditionalFilesToShare stays 0.
-                this.mMinFilesPerThread = ConsumerThreadPool.MIN_FILES_PER_SET_CONST;
+                this.mMinFilesPerThread = Constants.MIN_FILES_PER_SET;
             }
 
             Logger.Instance.Debug("ThreadPool::CalculateNumberOfThreads" +

@@ -491,7 +491,7 @@ namespace CDFControl
             {
                 // Lower-casing makes the match case-insensitive, so "Error" and "ERROR" both hit
                 // "error".
-                switch ((row.Cells["TraceClass"].Value.ToString()).ToLower())
+                switch ((row.Cells[Constants.DataColumn_TraceClass].Value.ToString()).ToLower())
                 {
                     case "error":
                         if (ErrorHighlight)

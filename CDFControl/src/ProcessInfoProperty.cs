@@ -42,7 +42,7 @@ namespace CDFControl
         /// Each Description text is shown in the grid's help pane when its property is selected. It
         /// does not affect the value.
         /// </summary>
-        [Category("Process Info"), Description("Short description of the object")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionCaption)]
         public string Caption
         {
             get
@@ -56,7 +56,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Command line used to start a specific process")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionCommandLine)]
         public string CommandLine
         {
             get
@@ -70,7 +70,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Name of the first concrete class in the inheritance chain that is used to create an instance")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionCreationClassName)]
         public string CreationClassName
         {
             get
@@ -88,7 +88,7 @@ namespace CDFControl
         /// Dates are kept as the text found in the source record and are never parsed, so any
         /// format the source used is shown unchanged.
         /// </summary>
-        [Category("Process Info"), Description("Date the process begins executing")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionCreationDate)]
         public string CreationDate
         {
             get
@@ -102,7 +102,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Creation class name of the scoping computer system")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionCSCreationClassName)]
         public string CSCreationClassName
         {
             get
@@ -116,7 +116,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Name of the scoping computer system")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionCSName)]
         public string CSName
         {
             get
@@ -130,7 +130,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Description of an object.")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionDescription)]
         public string Description
         {
             get
@@ -144,7 +144,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Path to the executable file of the process")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionExecutablePath)]
         public string ExecutablePath
         {
             get
@@ -158,7 +158,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Date an object is installed")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionInstallDate)]
         public string InstallDate
         {
             get
@@ -172,7 +172,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Label for an object")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionName)]
         public string Name
         {
             get
@@ -191,7 +191,7 @@ namespace CDFControl
         /// uint fields with parseValue and ulong fields with parseValue64, so changing a type here
         /// also means changing the parser used there.
         /// </summary>
-        [Category("Process Info"), Description("Unique identifier of the process that creates a process")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionParentProcessId)]
         public uint ParentProcessId
         {
             get
@@ -205,7 +205,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Global process identifier that is used to identify a process")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionProcessId)]
         public uint ProcessId
         {
             get
@@ -219,7 +219,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Process Info"), Description("Process was stopped or terminated")]
+        [Category(Constants.PropertyDescriptCategoryProcessInfo), Description(Constants.PropertyDescriptionTerminationDate)]
         public string TerminationDate
         {
             get
@@ -236,7 +236,7 @@ namespace CDFControl
         /// <summary>
         /// Whatever the source held is shown here. Empty source text becomes 0 through parseValue.
         /// </summary>
-        [Category("Misc"), Description("This property is not implemented and does not get populated for any instance of this class")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionExecutionState)]
         public uint ExecutionState
         {
             get
@@ -254,7 +254,7 @@ namespace CDFControl
         /// Unlike ProcessId, this is copied as text and never parsed, so a non-numeric value is
         /// shown as-is.
         /// </summary>
-        [Category("Misc"), Description("Process identifier")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionHandle)]
         public string Handle
         {
             get
@@ -268,7 +268,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Misc"), Description("Total number of open handles owned by the process.")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionHandleCount)]
         public uint HandleCount
         {
             get
@@ -282,7 +282,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Misc"), Description("Scheduling priority of a process within an operating system.")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionPriority)]
         public uint Priority
         {
             get
@@ -296,7 +296,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Misc"), Description("Unique identifier that an operating system generates when a session is created.")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionSessionId)]
         public uint SessionId
         {
             get
@@ -313,7 +313,7 @@ namespace CDFControl
         /// <summary>
         /// Empty source text also becomes 0 here, the same as ExecutionState.
         /// </summary>
-        [Category("Misc"), Description("This property is not implemented and does not get populated for any instance of this class")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionStatus)]
         public uint Status
         {
             get
@@ -327,7 +327,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Misc"), Description("Number of active threads in a process")]
+        [Category(Constants.PropertyDescriptCategoryMisc), Description(Constants.PropertyDescriptionThreadCount)]
         public uint ThreadCount
         {
             get
@@ -341,7 +341,7 @@ namespace CDFControl
             }
         }
 
-        [Category("OS Info"), Description("Creation class name of the scoping operating system.")]
+        [Category(Constants.PropertyDescriptCategoryOSInfo), Description(Constants.PropertyDescriptionOSCreationClassName)]
         public string OSCreationClassName
         {
             get
@@ -355,7 +355,7 @@ namespace CDFControl
             }
         }
 
-        [Category("OS Info"), Description("Name of the scoping operating system")]
+        [Category(Constants.PropertyDescriptCategoryOSInfo), Description(Constants.PropertyDescriptionOSName)]
         public string OSName
         {
             get
@@ -369,7 +369,7 @@ namespace CDFControl
             }
         }
 
-        [Category("OS Info"), Description("Version of Windows in which the process is running")]
+        [Category(Constants.PropertyDescriptCategoryOSInfo), Description(Constants.PropertyDescriptionWindowsVersion)]
         public string WindowsVersion
         {
             get
@@ -387,7 +387,7 @@ namespace CDFControl
         /// The four quota values are uint, so a source value above uint.MaxValue makes parseValue
         /// throw while the record is being built. It never reaches this property.
         /// </summary>
-        [Category("Pool quota usage"), Description("Quota amount of nonpaged pool usage for a process")]
+        [Category(Constants.PropertyDescriptCategoryPoolUsage), Description(Constants.PropertyDescriptionQuotaNonPagedPoolUsage)]
         public uint QuotaNonPagedPoolUsage
         {
             get
@@ -401,7 +401,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Pool quota usage"), Description("Quota amount of paged pool usage for a process.")]
+        [Category(Constants.PropertyDescriptCategoryPoolUsage), Description(Constants.PropertyDescriptionQuotaPagedPoolUsage)]
         public uint QuotaPagedPoolUsage
         {
             get
@@ -415,7 +415,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Pool quota usage"), Description("Peak quota amount of nonpaged pool usage for a process")]
+        [Category(Constants.PropertyDescriptCategoryPoolUsage), Description(Constants.PropertyDescriptionQuotaPeakNonPagedPoolUsage)]
         public uint QuotaPeakNonPagedPoolUsage
         {
             get
@@ -429,7 +429,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Pool quota usage"), Description("Peak quota amount of paged pool usage for a process")]
+        [Category(Constants.PropertyDescriptCategoryPoolUsage), Description(Constants.PropertyDescriptionQuotaPeakPagedPoolUsage)]
         public uint QuotaPeakPagedPoolUsage
         {
             get
@@ -447,7 +447,7 @@ namespace CDFControl
         /// Three working-set values are uint, but WorkingSetSize is ulong. The difference has to
         /// stay in step with parseValue versus parseValue64 in ProcessUtil.
         /// </summary>
-        [Category("Working set"), Description("Maximum working set size of the process")]
+        [Category(Constants.PropertyDescriptCategoryWorkingSet), Description(Constants.PropertyDescriptionMaximumWorkingSetSize)]
         public uint MaximumWorkingSetSize
         {
             get
@@ -461,7 +461,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Working set"), Description("Minimum working set size of the process. ")]
+        [Category(Constants.PropertyDescriptCategoryWorkingSet), Description(Constants.PropertyDescriptionMinimumWorkingSetSize)]
         public uint MinimumWorkingSetSize
         {
             get
@@ -475,7 +475,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Working set"), Description("Peak working set size of a process.")]
+        [Category(Constants.PropertyDescriptCategoryWorkingSet), Description(Constants.PropertyDescriptionPeakWorkingSetSize)]
         public uint PeakWorkingSetSize
         {
             get
@@ -493,7 +493,7 @@ namespace CDFControl
         /// This is ulong, the one working-set value that accepts counts above uint.MaxValue, for
         /// example 5,000,000,000.
         /// </summary>
-        [Category("Working set"), Description("Amount of memory in bytes that a process needs to execute efficiently")]
+        [Category(Constants.PropertyDescriptCategoryWorkingSet), Description(Constants.PropertyDescriptionWorkingSetSize)]
         public ulong WorkingSetSize
         {
             get
@@ -507,7 +507,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Page Info"), Description("Number of page faults that a process generates")]
+        [Category(Constants.PropertyDescriptCategoryPageInfo), Description(Constants.PropertyDescriptionPageFaults)]
         public uint PageFaults
         {
             get
@@ -521,7 +521,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Page Info"), Description("Amount of page file space that a process is using currently")]
+        [Category(Constants.PropertyDescriptCategoryPageInfo), Description(Constants.PropertyDescriptionPageFileUsage)]
         public uint PageFileUsage
         {
             get
@@ -535,7 +535,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Page Info"), Description("Maximum amount of page file space used during the life of a process.")]
+        [Category(Constants.PropertyDescriptCategoryPageInfo), Description(Constants.PropertyDescriptionPeakPageFileUsage)]
         public uint PeakPageFileUsage
         {
             get
@@ -552,7 +552,7 @@ namespace CDFControl
         /// <summary>
         /// ulong, filled through parseValue64.
         /// </summary>
-        [Category("Page Info"), Description("Current number of pages allocated that are only accessible to the process")]
+        [Category(Constants.PropertyDescriptCategoryPageInfo), Description(Constants.PropertyDescriptionPrivatePageCount)]
         public ulong PrivatePageCount
         {
             get
@@ -569,7 +569,7 @@ namespace CDFControl
         /// <summary>
         /// Both virtual size values are ulong, filled through parseValue64.
         /// </summary>
-        [Category("Virtual size info"), Description("Maximum virtual address space a process uses at any one time")]
+        [Category(Constants.PropertyDescriptCategoryVirtualSizeInfo), Description(Constants.PropertyDescriptionPeakVirtualSize)]
         public ulong PeakVirtualSize
         {
             get
@@ -583,7 +583,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Virtual size info"), Description("Current size of the virtual address space that a process is using")]
+        [Category(Constants.PropertyDescriptCategoryVirtualSizeInfo), Description(Constants.PropertyDescriptionVirtualSize)]
         public ulong VirtualSize
         {
             get
@@ -601,7 +601,7 @@ namespace CDFControl
         /// The raw count is shown without conversion. For example, 10,000,000 units of 100
         /// nanoseconds make 1 second.
         /// </summary>
-        [Category("CPU usage"), Description("Time in kernel mode, in 100 nanosecond units")]
+        [Category(Constants.PropertyDescriptCategoryCPUUsage), Description(Constants.PropertyDescriptionKernelModeTime)]
         public ulong KernelModeTime
         {
             get
@@ -618,7 +618,7 @@ namespace CDFControl
         /// <summary>
         /// Same units as KernelModeTime, so 25,000,000 shows as the raw number for 2.5 seconds.
         /// </summary>
-        [Category("CPU usage"), Description("Time in user mode, in 100 nanosecond units")]
+        [Category(Constants.PropertyDescriptCategoryCPUUsage), Description(Constants.PropertyDescriptionUserModeTime)]
         public ulong UserModeTime
         {
             get
@@ -635,7 +635,7 @@ namespace CDFControl
         /// <summary>
         /// All six disk counters are ulong and filled through parseValue64. Empty text shows as 0.
         /// </summary>
-        [Category("Disk Info"), Description("Number of I/O operations performed that are not read or write operations")]
+        [Category(Constants.PropertyDescriptCategoryDiskInfo), Description(Constants.PropertyDescriptionOtherOperationCount)]
         public ulong OtherOperationCount
         {
             get
@@ -649,7 +649,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Disk Info"), Description("Amount of data transferred during operations that are not read or write operations")]
+        [Category(Constants.PropertyDescriptCategoryDiskInfo), Description(Constants.PropertyDescriptionOtherTransferCount)]
         public ulong OtherTransferCount
         {
             get
@@ -663,7 +663,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Disk Info"), Description("Number of read operations performed.")]
+        [Category(Constants.PropertyDescriptCategoryDiskInfo), Description(Constants.PropertyDescriptionReadOperationCount)]
         public ulong ReadOperationCount
         {
             get
@@ -677,7 +677,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Disk Info"), Description("Amount of data read.")]
+        [Category(Constants.PropertyDescriptCategoryDiskInfo), Description(Constants.PropertyDescriptionReadTransferCount)]
         public ulong ReadTransferCount
         {
             get
@@ -691,7 +691,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Disk Info"), Description("Number of write operations performed")]
+        [Category(Constants.PropertyDescriptCategoryDiskInfo), Description(Constants.PropertyDescriptionWriteOperationCount)]
         public ulong WriteOperationCount
         {
             get
@@ -705,7 +705,7 @@ namespace CDFControl
             }
         }
 
-        [Category("Disk Info"), Description("Amount of data written.")]
+        [Category(Constants.PropertyDescriptCategoryDiskInfo), Description(Constants.PropertyDescriptionWriteTransferCount)]
         public ulong WriteTransferCount
         {
             get

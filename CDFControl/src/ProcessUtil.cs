@@ -125,7 +125,7 @@ namespace CDFControl
                 WorkingSetSize = parseValue64(columns[44]),
                 WriteOperationCount = parseValue64(columns[45]),
                 WriteTransferCount = parseValue64(columns[46]),
-                Modules = ((columns.Length == 48) ? columns[47] : string.Empty)
+                Modules = ((columns.Length == Constants.ProcessFileColumnsWithModules) ? columns[47] : string.Empty)
             };
         }
 

@@ -122,7 +122,7 @@ namespace CDFControl
             }
             else
             {
-                return -1;
+                return Constants.SessionUnknown;
             }
         }
 
@@ -321,16 +321,16 @@ namespace CDFControl
                 while ((content = streamReader.ReadLine()) != null)
                 {
                     StringBuilder gPidTimestamp = new StringBuilder(); // Combination of Pid and Timestamp
-                    string[] i = content.Split("\t".ToCharArray());
+                    string[] i = content.Split(Constants.ProcessFileSeparator.ToCharArray());
 
                     // Lines with any other number of tab-separated fields are skipped without
                     // notice.
-                    if ((i.Length == 47) || (i.Length == 48))
+                    if ((i.Length == Constants.ProcessFileColumns) || (i.Length == Constants.ProcessFileColumnsWithModules))
                     {
 
                         // processInfo
                         if (i[0] == "p")
-                            if (!i[1].Equals("CreateDelete"))
+                            if (!i[1].Equals(Constants.ProcessCreateDeleteHeader))
                             {
                                 try
                                 {
@@ -339,7 +339,7 @@ namespace CDFControl
                                     m = ProcessUtil.parseFiletoProcessInfo(i);
                                     gPidTimestamp.AppendFormat("{0}@{1}", m.ProcessId, m.CreationDate);
 
-                                    if (i[1].Equals("Snapshot") || i[1].Equals("Create"))
+                                    if (i[1].Equals(Constants.ProcessSnapshot) || i[1].Equals(Constants.ProcessCreation))
                                     {
                                         if (!gPidTimestampToIndex.ContainsKey(gPidTimestamp.ToString()))
                                         {
@@ -354,7 +354,7 @@ namespace CDFControl
                                             mProcessInfo[Convert.ToInt32(k)] = m;
                                         }
                                     }
-                                    else if (i[1].Equals("Delete"))
+                                    else if (i[1].Equals(Constants.ProcessDeletion))
                                     {
                                         if (!gPidTimestampToIndex.ContainsKey(gPidTimestamp.ToString()))
                                         {
