@@ -328,21 +328,21 @@ namespace CDFControl
         {
             get
             {
-                List<string> arrayList = new List<string>();
-                string machineListArrayList = getArgValue("-machinelist");
-                if (!string.IsNullOrEmpty(machineListArrayList))
+                List<string> machines = new List<string>();
+                string machineListFile = getArgValue("-machinelist");
+                if (!string.IsNullOrEmpty(machineListFile))
                 {
-                    arrayList = readStrings(machineListArrayList);
+                    machines = readStrings(machineListFile);
                 }
 
                 string machineName = getArgValue("-machine");
 
                 if (!string.IsNullOrEmpty(machineName))
                 {
-                    arrayList.Add(machineName);
+                    machines.Add(machineName);
                 }
 
-                return arrayList;
+                return machines;
             }
         }
 
@@ -520,15 +520,15 @@ namespace CDFControl
         }
         public void InitCdfMarker()
         {
-            string tracepath = getArgValue("-cdfmarker");
-            if (!string.IsNullOrEmpty(tracepath))
+            string markerText = getArgValue("-cdfmarker");
+            if (!string.IsNullOrEmpty(markerText))
             {
-                mMiscOption.CDFMarkerText = tracepath;
+                mMiscOption.CDFMarkerText = markerText;
             }
             // With a bare -cdfmarker the text is read from standard input until end of stream.
             // This blocks until the input closes, and only the last line read is kept. A read
             // error is logged and the text read so far stays.
-            if (CdfMarker && string.IsNullOrEmpty(tracepath))
+            if (CdfMarker && string.IsNullOrEmpty(markerText))
             {
 
                 try
@@ -1036,11 +1036,11 @@ namespace CDFControl
                                  item,
                                  outputFileName.Substring(0, outputFileName.Length - 4));
 
-                Etl2CsvConsumer eCo = new Etl2CsvConsumer(new string[] { item }, outputFileName, 0);
-                eCo.TraceWorkerComplete = new TraceConsumer.WorkerCompleteCallback(Task_Completed);
-                eCo.Start();
+                Etl2CsvConsumer etlConsumer = new Etl2CsvConsumer(new string[] { item }, outputFileName, 0);
+                etlConsumer.TraceWorkerComplete = new TraceConsumer.WorkerCompleteCallback(Task_Completed);
+                etlConsumer.Start();
 
-                consumer[fileIndex++] = eCo;
+                consumer[fileIndex++] = etlConsumer;
             }
 
             mTaskEvt.WaitOne();
@@ -1201,10 +1201,10 @@ namespace CDFControl
             catch (Exception ex)
             {
                 
-                Win32Exception exIsRunning = ex as Win32Exception;
+                Win32Exception win32Exception = ex as Win32Exception;
                 // 183 is the Win32 "already exists" code, here meaning a session with this name is
                 // already running. Either way the exception is rethrown after the message.
-                if (exIsRunning != null && exIsRunning.NativeErrorCode == 183) // already exists
+                if (win32Exception != null && win32Exception.NativeErrorCode == 183) // already exists
                 {
                     ConsoleWriteLine(Resources.Realtime_TaskRunning);
                 }

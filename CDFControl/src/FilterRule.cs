@@ -217,9 +217,9 @@ namespace CDFControl
             }
             catch (Exception e)
             {
-                string tstring = string.Format(Properties.Resources.FilterRule_XmlFile_SaveError, e.Message);
-                Logger.Instance.Error(tstring);
-                Utility.ReportError(tstring);
+                string message = string.Format(Properties.Resources.FilterRule_XmlFile_SaveError, e.Message);
+                Logger.Instance.Error(message);
+                Utility.ReportError(message);
                 return;
             }
             finally
@@ -234,25 +234,25 @@ namespace CDFControl
             var reader = new StreamReader(path);
             try
             {
-                CDFControlFilterRules load = (serializer.Deserialize(reader)) as CDFControlFilterRules;
+                CDFControlFilterRules rules = (serializer.Deserialize(reader)) as CDFControlFilterRules;
                 // Rules are cleared only after deserializing succeeds, so a malformed file leaves
                 // the current rules in place.
                 ClearRules();
-                foreach (FilterRule temp in load.FilterRules)
+                foreach (FilterRule rule in rules.FilterRules)
                 {
                     // false keeps each add from clearing the logic, which is set once below.
                     // Duplicates in the file only update IsChecked.
-                    AddRule(temp, false);
+                    AddRule(rule, false);
                 }
  
-                FilterLogic = load.FilterLogic;
+                FilterLogic = rules.FilterLogic;
                 Logger.Instance.Debug("Load: FilterLogic:" + FilterLogic);
             }
             catch (Exception e)
             {
-                string tstring = string.Format(Properties.Resources.FilterRule_XmlFile_LoadError, e.Message);
-                Logger.Instance.Error(tstring);
-                Utility.ReportError(tstring);
+                string message = string.Format(Properties.Resources.FilterRule_XmlFile_LoadError, e.Message);
+                Logger.Instance.Error(message);
+                Utility.ReportError(message);
                 return;
             }
             finally

@@ -22,7 +22,7 @@ namespace CDFControl
         /// Set from another thread to abandon the wait in ConnectTarget.
         /// </summary>
         public static bool CancelFlag = false;
-        private static Thread _thread1 = null;
+        private static Thread _connectThread = null;
 
         #region Native Methods
 
@@ -193,14 +193,14 @@ namespace CDFControl
             RemoteFinished = -1;
             CancelFlag = false;
             string sharePath = string.Format(@"\\{0}\{1}", server, mAdminShare);
-            NetResource ConnInf = new NetResource();
-            ConnInf.dwType = ResourceType.Any;
+            NetResource netResource = new NetResource();
+            netResource.dwType = ResourceType.Any;
             // No local name is set, so the share is connected without a drive letter.
-            ConnInf.lpRemoteName = sharePath;
+            netResource.lpRemoteName = sharePath;
 
-            _thread1 = new Thread(() => RemoteConnect(hWnd, ref ConnInf, null, null,
+            _connectThread = new Thread(() => RemoteConnect(hWnd, ref netResource, null, null,
                 (int)ConnectionFlags.CONNECT_INTERACTIVE));
-            _thread1.Start();
+            _connectThread.Start();
 
             // Each pass checks for cancel, sleeps one second and then reads the result, so a result
             // that comes during a pass is read after about a second.
@@ -208,9 +208,9 @@ namespace CDFControl
             {
                 if (CancelFlag)
                 {
-                    if (_thread1 != null)
+                    if (_connectThread != null)
                     {
-                        _thread1.Abort();
+                        _connectThread.Abort();
                     }
                     throw new Exception("the operation was canceled by the user");
                 }

@@ -240,20 +240,19 @@ namespace CDFControl
             try
             {
                 using Process process = Process.GetProcessById((int)processId);
-                ProcessModuleCollection modules = process.Modules;
                 // 2048 is only the starting capacity. The builder grows for longer lists.
-                StringBuilder js = new StringBuilder(2048);
-                foreach (ProcessModule item in modules)
+                StringBuilder moduleList = new StringBuilder(2048);
+                foreach (ProcessModule item in process.Modules)
                 {
                     // Each module gives six '*'-separated fields ending in '|', so a non-empty
                     // result always ends with '|'. For example:
                     // "a.dll*Desc*Co*1.0*C:\a\a.dll*4096|". Null version fields format as empty
                     // text between the separators.
-                    js.AppendFormat("{0}*{1}*{2}*{3}*{4}*{5}|", item.ModuleName, item.FileVersionInfo.FileDescription, item.FileVersionInfo.CompanyName, item.FileVersionInfo.FileVersion, item.FileName, item.ModuleMemorySize);
+                    moduleList.AppendFormat("{0}*{1}*{2}*{3}*{4}*{5}|", item.ModuleName, item.FileVersionInfo.FileDescription, item.FileVersionInfo.CompanyName, item.FileVersionInfo.FileVersion, item.FileName, item.ModuleMemorySize);
                 }
 
                 // Returns "" when the process has no modules listed.
-                return js.ToString();
+                return moduleList.ToString();
             }
             catch (Exception)
             {

@@ -106,14 +106,14 @@ namespace CDFControl
                 uint sid = mPid2SidMap[pid][0];
                 // AddProcess always fills mPid2SidMap and this map together, so the pid is present
                 // under its sid.
-                ProcessInfo pinfor = mProcessInfoSessionMap[sid][pid];
-                if (!pinfor.isTracingProcess)
+                ProcessInfo pinfo = mProcessInfoSessionMap[sid][pid];
+                if (!pinfo.isTracingProcess)
                 {
                     // Mark this process tracing info manully by CDF.
-                    pinfor.isTracingProcess = true;
+                    pinfo.isTracingProcess = true;
                     // Writing the record back keeps the flag whether ProcessInfo is a class or a
                     // struct.
-                    mProcessInfoSessionMap[sid][pid] = pinfor;
+                    mProcessInfoSessionMap[sid][pid] = pinfo;
                 }
 
                 // Throws OverflowException for a session id above int.MaxValue; -1 stands for an
@@ -215,9 +215,9 @@ namespace CDFControl
             }
             else
             {
-                Dictionary<uint, ProcessInfo> pinfo = new Dictionary<uint, ProcessInfo>();
-                pinfo[processInfo.ProcessId] = processInfo;
-                mProcessInfoSessionMap.Add(processInfo.SessionId, pinfo);
+                Dictionary<uint, ProcessInfo> sessionProcesses = new Dictionary<uint, ProcessInfo>();
+                sessionProcesses[processInfo.ProcessId] = processInfo;
+                mProcessInfoSessionMap.Add(processInfo.SessionId, sessionProcesses);
             }
 
             // Using pid to lookup sid, and result might be multiple answer in very rare case.
@@ -242,9 +242,9 @@ namespace CDFControl
                 {
                     // The service name is the last space-separated word of the command line; a
                     // trailing space gives "()".
-                    string[] l = processInfo.CommandLine.Split(' ');
-                    string s = '(' + l[l.Length - 1] + ')';
-                    mPid2SvcMap.Add(processInfo.ProcessId, s);
+                    string[] words = processInfo.CommandLine.Split(' ');
+                    string service = '(' + words[words.Length - 1] + ')';
+                    mPid2SvcMap.Add(processInfo.ProcessId, service);
                 }
             }
         }
@@ -321,59 +321,58 @@ namespace CDFControl
                 while ((content = streamReader.ReadLine()) != null)
                 {
                     StringBuilder gPidTimestamp = new StringBuilder(); // Combination of Pid and Timestamp
-                    string[] i = content.Split(Constants.ProcessFileSeparator.ToCharArray());
+                    string[] columns = content.Split(Constants.ProcessFileSeparator.ToCharArray());
 
                     // Lines with any other number of tab-separated fields are skipped without
                     // notice.
-                    if ((i.Length == Constants.ProcessFileColumns) || (i.Length == Constants.ProcessFileColumnsWithModules))
+                    if ((columns.Length == Constants.ProcessFileColumns) || (columns.Length == Constants.ProcessFileColumnsWithModules))
                     {
 
                         // processInfo
-                        if (i[0] == "p")
-                            if (!i[1].Equals(Constants.ProcessCreateDeleteHeader))
+                        if (columns[0] == "p")
+                            if (!columns[1].Equals(Constants.ProcessCreateDeleteHeader))
                             {
                                 try
                                 {
-                                    ProcessInfo m = new ProcessInfo();
                                     // parse values to processInfo
-                                    m = ProcessUtil.parseFiletoProcessInfo(i);
-                                    gPidTimestamp.AppendFormat("{0}@{1}", m.ProcessId, m.CreationDate);
+                                    ProcessInfo processInfo = ProcessUtil.parseFiletoProcessInfo(columns);
+                                    gPidTimestamp.AppendFormat("{0}@{1}", processInfo.ProcessId, processInfo.CreationDate);
 
-                                    if (i[1].Equals(Constants.ProcessSnapshot) || i[1].Equals(Constants.ProcessCreation))
+                                    if (columns[1].Equals(Constants.ProcessSnapshot) || columns[1].Equals(Constants.ProcessCreation))
                                     {
                                         if (!gPidTimestampToIndex.ContainsKey(gPidTimestamp.ToString()))
                                         {
-                                            AddPid2LogTableIndex(m.ProcessId, lineCounter);
-                                            mProcessInfo.Add(m);
+                                            AddPid2LogTableIndex(processInfo.ProcessId, lineCounter);
+                                            mProcessInfo.Add(processInfo);
                                             gPidTimestampToIndex[gPidTimestamp.ToString()] = lineCounter;
                                             lineCounter++;
                                         }
                                         else
                                         {
-                                            uint k = gPidTimestampToIndex[gPidTimestamp.ToString()];
-                                            mProcessInfo[Convert.ToInt32(k)] = m;
+                                            uint index = gPidTimestampToIndex[gPidTimestamp.ToString()];
+                                            mProcessInfo[Convert.ToInt32(index)] = processInfo;
                                         }
                                     }
-                                    else if (i[1].Equals(Constants.ProcessDeletion))
+                                    else if (columns[1].Equals(Constants.ProcessDeletion))
                                     {
                                         if (!gPidTimestampToIndex.ContainsKey(gPidTimestamp.ToString()))
                                         {
-                                            AddPid2LogTableIndex(m.ProcessId, lineCounter);
-                                            mProcessInfo.Add(m);
+                                            AddPid2LogTableIndex(processInfo.ProcessId, lineCounter);
+                                            mProcessInfo.Add(processInfo);
                                             gPidTimestampToIndex[gPidTimestamp.ToString()] = lineCounter;
                                             lineCounter++;
                                         }
                                         else
                                         {
-                                            uint k = gPidTimestampToIndex[gPidTimestamp.ToString()];
-                                            mProcessInfo[Convert.ToInt32(k)] = m;
+                                            uint index = gPidTimestampToIndex[gPidTimestamp.ToString()];
+                                            mProcessInfo[Convert.ToInt32(index)] = processInfo;
                                         }
                                     }
 
                                     // Every parsed record reaches the lookup maps, including
                                     // repeats and record kinds other than Snapshot, Create and
                                     // Delete, which never enter mProcessInfo.
-                                    AddProcess(m);
+                                    AddProcess(processInfo);
                                 }
                                 catch (Exception e)
                                 {

@@ -100,10 +100,8 @@ namespace CommonLib
             if (eventLabel != null && eventLabel.Trim().Length > 0) kv["el"] = eventLabel.Trim();
             if (eventValue != null && eventValue.Trim().Length > 0) kv["ev"] = eventValue.Trim();
             // Language and region are added to every event, for example "en-US" and "US".
-            string language = CultureInfo.CurrentUICulture.Name;
-            string location = RegionInfo.CurrentRegion.TwoLetterISORegionName;
-            kv["ul"] = language;
-            kv["geoid"] = location;
+            kv["ul"] = CultureInfo.CurrentUICulture.Name;
+            kv["geoid"] = RegionInfo.CurrentRegion.TwoLetterISORegionName;
 
             return kv;
         }
@@ -211,17 +209,17 @@ namespace CommonLib
                 while (batchBody.Count() > 0)
                 {
                     int i = 0;
-                    string oriData = "";
+                    string extendedData = "";
                     string aggregatedData = "";
                     foreach (string d in batchBody)
                     {
-                        oriData = aggregatedData + d + "\n";
-                        if (oriData.Count() > MAX_SIZE_OF_ALL_PAYLOAD)
+                        extendedData = aggregatedData + d + "\n";
+                        if (extendedData.Count() > MAX_SIZE_OF_ALL_PAYLOAD)
                         {
                             break;
                         }
                         i += 1;
-                        aggregatedData = oriData;
+                        aggregatedData = extendedData;
                         if (i >= MAX_BATCH_COUNT)
                             break;
                     }
@@ -243,8 +241,7 @@ namespace CommonLib
         /// <returns></returns>
         public HttpStatusCode TrackEvent(IDictionary<string, string> datapoints, int timeout = 10000)
         {
-            HttpStatusCode statusCode = HttpPost(gaAddress, GetRawBodyData(datapoints), timeout);
-            return statusCode;
+            return HttpPost(gaAddress, GetRawBodyData(datapoints), timeout);
         }
 
         private string GetRawBodyData(IDictionary<string, string> datapoints)
@@ -292,12 +289,9 @@ namespace CommonLib
         /// <returns></returns>
         public virtual string GetClientId()
         {
-            string id = string.Empty;
             // The same login always gives the same 64-character hex id, so hits from one user
             // share a client id.
-            id = WindowsIdentity.GetCurrent().Name;
-            id = sha256_hash(id);
-            return id;
+            return sha256_hash(WindowsIdentity.GetCurrent().Name);
         }
 
         private string sha256_hash(string value)

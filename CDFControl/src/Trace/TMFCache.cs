@@ -26,10 +26,10 @@ namespace CDFControl.Trace
 
             public int misses;
 
-            public CacheTracker(int h, int m)
+            public CacheTracker(int hits, int misses)
             {
-                this.hits = h;
-                this.misses = m;
+                this.hits = hits;
+                this.misses = misses;
             }
         }
 
@@ -39,7 +39,7 @@ namespace CDFControl.Trace
 
         private CDFControl.Network.InternetClient mDownloadClient;
 
-        private IntPtr mFromHandle;
+        private IntPtr mFormHandle;
 
         private string mBaseUri = null;
 
@@ -137,7 +137,7 @@ namespace CDFControl.Trace
         /// <param name="handle">Windows handle</param>
         public void SetParameters(IntPtr handle)
         {
-            mFromHandle = handle;
+            mFormHandle = handle;
             // Any previous client is disposed before a new one replaces it. When UseDynamicTMF is
             // off, the field stays null.
             if (mDownloadClient != null)
@@ -215,18 +215,18 @@ namespace CDFControl.Trace
         {
             Logger.Instance.Debug("TMFCache::DoNextSearch Enter: guid:" + guid.ToString() + " cache state:" + mCache[guid].State);
 
-            bool search = false;
+            bool found = false;
             switch (mCache[guid].State)
             {
                 case CacheState.NotSearched:
                     {
-                        search = TryDiskCacheBasedTmf(guid, pointerSize);
+                        found = TryDiskCacheBasedTmf(guid, pointerSize);
 
                         // The state advances before the result is checked. A hit whose TMFs still
                         // fail to parse therefore resumes at the next source rather than repeating
                         // this one.
                         mCache[guid].State = CacheState.DiskCacheSearchCompleted;
-                        if (search)
+                        if (found)
                         {
                             // Stats are keyed by the state the step started from, not the source
                             // it searched. For example, NotSearched counts disk cache results and
@@ -244,10 +244,10 @@ namespace CDFControl.Trace
 
                 case CacheState.DiskCacheSearchCompleted:
                     {
-                        search = TryPathBasedTmf(guid, pointerSize);
+                        found = TryPathBasedTmf(guid, pointerSize);
 
                         mCache[guid].State = CacheState.PathSearchCompleted;
-                        if (search)
+                        if (found)
                         {
                             mCacheStats[CacheState.DiskCacheSearchCompleted].hits++;
 
@@ -262,15 +262,15 @@ namespace CDFControl.Trace
 
                 case CacheState.PathSearchCompleted:
                     {
-                        // With dynamic TMF disabled or the server marked unavailable, search stays
+                        // With dynamic TMF disabled or the server marked unavailable, found stays
                         // false, so this source counts as a miss and the walk moves on.
                         if (mOption.UseDynamicTMF && IsTmfOnlineServerAvailable)
                         {
-                            search = TryOnlineTmf(guid, pointerSize);
+                            found = TryOnlineTmf(guid, pointerSize);
                         }
 
                         mCache[guid].State = CacheState.ClassicServerSearchCompleted;
-                        if (search)
+                        if (found)
                         {
                             mCacheStats[CacheState.PathSearchCompleted].hits++;
 
@@ -287,11 +287,11 @@ namespace CDFControl.Trace
                     {
                         if (IsIndexingServerAvailable)
                         {
-                            search = TryIndexedTMF(guid, pointerSize);
+                            found = TryIndexedTMF(guid, pointerSize);
                         }
 
                         mCache[guid].State = CacheState.AllSearchCompleted;
-                        if (search)
+                        if (found)
                         {
                             mCacheStats[CacheState.ClassicServerSearchCompleted].hits++;
                         }

@@ -159,13 +159,13 @@ namespace CDFControl.Trace
                 {
                     //Ignore previously cached pdb and symsrv cache files.
 
-                    foreach (string fileName in Directory.GetFiles(tmfFolder).Where((f) => Path.GetFileName(f).Length == 40))
+                    foreach (string filePath in Directory.GetFiles(tmfFolder).Where((f) => Path.GetFileName(f).Length == 40))
                     {
                         // Each cached file becomes its own TMF with the caller's pointer size. All
                         // of them are returned for indexing.
                         TMF tmf = new TMF(guid);
                         tmf.PointerSize = pointerSize;
-                        tmf.LoadFromFile(fileName);
+                        tmf.LoadFromFile(filePath);
                         tmfList.Add(tmf);
                     }
                 }
@@ -191,9 +191,9 @@ namespace CDFControl.Trace
                     //Ignore previously cached pdb and symsrv cache files.
                     var tmfFiles =
                         from f in Directory.GetFiles(tmfFolder)
-                        let filePath = Path.GetFileName(f)
-                        where filePath.Length == 40
-                        select filePath;
+                        let name = Path.GetFileName(f)
+                        where name.Length == 40
+                        select name;
 
                     foreach (var fileName in tmfFiles)
                     {

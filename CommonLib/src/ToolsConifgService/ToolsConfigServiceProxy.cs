@@ -75,9 +75,9 @@ namespace CommonLib.ToolsConifgService
 
                 // Swap the host
                 ActiveHost = ActiveHost == PrimaryHost ? BackupHost : PrimaryHost;
-                var res2 = ActiveHost.Client.GetConifgResult(path);
-                res2.PreviousResult = res;  // Add the primary result
-                return res2;
+                var retryResult = ActiveHost.Client.GetConifgResult(path);
+                retryResult.PreviousResult = res;  // Add the primary result
+                return retryResult;
             }
             catch (Exception e)
             {
