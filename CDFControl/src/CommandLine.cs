@@ -599,8 +599,7 @@ namespace CDFControl
                 // nothing is parsed.
                 if (EtlFiles.Length > Constants.Parsing_Max_Support_Etls)
                 {
-                    Console.WriteLine(
-                                     string.Format(Resources.Parse_Exceed_Max_File_Count));
+                    Console.WriteLine(Resources.Parse_Exceed_Max_File_Count);
                     return true;
                 }
 
@@ -1161,7 +1160,7 @@ namespace CDFControl
                 File.Copy(GuidPath, selectedProvidersFile, true);
                 Logger.Instance.Debug("CommandLine: StartLocalTrace selectedProvidersFile:" + selectedProvidersFile);
                 // create capture session overview file
-                FormMain.mTraceStartTime = DateTime.Now.ToString("HH:mm:ss tt").ToString();
+                FormMain.mTraceStartTime = DateTime.Now.ToString("HH:mm:ss tt");
                 // Overwrites any earlier session info file in the capture info folder.
                 StreamWriter myWriter = new StreamWriter(
                     new StringBuilder(captureInfoFolder)
@@ -1239,8 +1238,7 @@ namespace CDFControl
         public void StopLocalTrace()
         {
             // The stop time is recorded before the session is stopped.
-            DateTime date = DateTime.Now;
-            FormMain.mTraceStopTime = date.ToString("HH:mm:ss tt").ToString();
+            FormMain.mTraceStopTime = DateTime.Now.ToString("HH:mm:ss tt");
             try
             { 
                 string path = Utility.GetMostRecentTraceFolder(this.mControllerOption);

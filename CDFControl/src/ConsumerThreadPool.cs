@@ -77,10 +77,9 @@ namespace CDFControl
 
         public static void ShowThreadInformation(string taskName)
         {
-            String sInfo = null;
             Thread t = Thread.CurrentThread;
 
-            sInfo = String.Format("{0} thread information", taskName) +
+            String sInfo = String.Format("{0} thread information", taskName) +
                     String.Format("   Background: {0}", t.IsBackground) +
                     String.Format("   Thread Pool: {0}", t.IsThreadPoolThread) +
                     String.Format("   OS Thread ID: {0}", t.ManagedThreadId);
@@ -170,12 +169,11 @@ namespace CDFControl
                 // Next set of Events to process
                 filesCovered = ((set + 1) * mMinFilesPerThread) + extraFileIndex;
 
-                string s = Utility.formatFileNameSuffix(set);
                 // Drops the last four characters of the destination name, assumed to be the ".csv"
                 // extension, and adds a per-set suffix. For example, "out.csv" becomes "out" plus
                 // the suffix plus ".csv". The destination name must therefore be at least four
                 // characters long.
-                mThreadInfo[set].csvFileName = new StringBuilder(mDestFile.Substring(0, mDestFile.Length - 4)).Append(s.ToString()).Append(@".csv").ToString();
+                mThreadInfo[set].csvFileName = new StringBuilder(mDestFile.Substring(0, mDestFile.Length - 4)).Append(Utility.formatFileNameSuffix(set)).Append(@".csv").ToString();
                 ShowThreadInformation("Thread pool Start:" + mThreadInfo[set].threadNum +
                                       " file:" + mThreadInfo[set].FileName[0] +
                                       " destfile:" + mThreadInfo[set].csvFileName);

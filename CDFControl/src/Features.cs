@@ -55,12 +55,9 @@ namespace CDFControl
                 XmlDocument xd = new XmlDocument();
 
                 // Note: xml comments are not allowed in resource file!
-                string resourceContent = LoadConfigurationContent();
-                xd.LoadXml(resourceContent);
+                xd.LoadXml(LoadConfigurationContent());
 
                 // Read all the configuration options here from the xml file
-                List<Feature> feature = new List<Feature>();
-
                 foreach (XmlNode node in xd.SelectNodes("//Features/Feature"))
                 {
                     Feature newF = new Feature(node);

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 using log4net;
-using LogMessageBuffer = System.Collections.Generic.List<CDFControl.LogMessageEventArg>;
 
 namespace CDFControl
 {

@@ -31,8 +31,7 @@ namespace CDFControl
                 XmlNode root = xmlDoc.DocumentElement;
                 // Takes the first element with the type's name anywhere under the root, so that
                 // name must be unique in the file.
-                string tempSeletion = string.Format("descendant::{0}", GetType().Name);
-                XmlNode oldOption = root.SelectSingleNode(tempSeletion);
+                XmlNode oldOption = root.SelectSingleNode(string.Format("descendant::{0}", GetType().Name));
 
                 XmlDocumentFragment optionFragment = xmlDoc.CreateDocumentFragment();
                 optionFragment.InnerXml = GetOutputString();
@@ -72,8 +71,7 @@ namespace CDFControl
                 xmlDoc.XmlResolver = null;
                 xmlDoc.Load(fileName);
                 XmlNode root = xmlDoc.DocumentElement;
-                string tempSeletion = string.Format("descendant::{0}", GetType().Name);
-                XmlNode oldOption = root.SelectSingleNode(tempSeletion);
+                XmlNode oldOption = root.SelectSingleNode(string.Format("descendant::{0}", GetType().Name));
 
                 XmlDocumentFragment optionFragment = xmlDoc.CreateDocumentFragment();
                 optionFragment.InnerXml = GetOutputString();
@@ -104,7 +102,7 @@ namespace CDFControl
         public static T Load<T>() where T : XmlSetting
         {
             Type type = typeof(T);
-            string optionsString = string.Empty; ;
+            string optionsString;
 
             CreateConfigurationFileIfNotExist();
             // FileShare.ReadWrite lets the file open while another handle has it open for writing.
@@ -118,8 +116,7 @@ namespace CDFControl
             xmlDoc.XmlResolver = null;
             xmlDoc.LoadXml(optionsString);
             XmlElement root = xmlDoc.DocumentElement;
-            string tempSeletion = string.Format("descendant::{0}", type.Name);
-            XmlNode result = root.SelectSingleNode(tempSeletion);
+            XmlNode result = root.SelectSingleNode(string.Format("descendant::{0}", type.Name));
             if (result == null)
             {
                 return default(T);
