@@ -33,7 +33,7 @@ namespace CDFControl.Tests
             store.AddRule(new FilterRule(Constants.DataColumn_TraceClass, "AOT", Resources.FilterRuleActionIs, Resources.FilterRuleActionInclude, false));
 
             // As -filter does: the rules file is loaded into the store, then applied.
-            string file = "/tmp/issue6-filter-rules.xml";
+            string file = "/tmp/cdfcontrol-filter-rules.xml";
             store.Save(file);
             store.ClearRules();
             CommandLine.Instance.ParseOption(new[] { "-filter", file });

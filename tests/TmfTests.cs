@@ -99,8 +99,8 @@ namespace CDFControl.Tests
         [Fact]
         public void LoadFromPathSearchesEachFolderAndThrowsWhenNoneHoldsTheTmf()
         {
-            string empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "issue6-tmf-" + Guid.NewGuid())).FullName;
-            string holder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "issue6-tmf-" + Guid.NewGuid())).FullName;
+            string empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tmf-" + Guid.NewGuid())).FullName;
+            string holder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tmf-" + Guid.NewGuid())).FullName;
             string file = Path.Combine(holder, SampleGuid + ".tmf");
             File.WriteAllText(file, SampleTmf);
 

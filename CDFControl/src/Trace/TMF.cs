@@ -8,7 +8,7 @@ using System.Text;
 namespace CDFControl.Trace
 {
     /// <summary>
-    /// The messages of one message GUID, read from a .tmf file (see tmf-format.md): the header
+    /// The messages of one message GUID, read from a .tmf file: the header
     /// line gives the module and the source file, each #typev line one message with its index,
     /// format and LEVEL=, FLAGS=, FUNC= values, and the { } block after it the arguments in the
     /// order their bytes follow each other in the event data.
